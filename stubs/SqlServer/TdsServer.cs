@@ -21,6 +21,7 @@ namespace SqlServerStandIn
 {
     public class TdsServer : IDisposable
     {
+        const string ServerName = "SqlServerStandIn";
         static readonly byte[] collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         static readonly byte[] preloginReply = { 0x00, 0x00, 0x0B, 0x00, 0x06, 0x01, 0x00, 0x11, 0x00, 0x01, 0xFF, 0x10, 0x00, 0x07, 0xD0, 0x00, 0x00, 0x02 };
 
@@ -172,11 +173,10 @@ namespace SqlServerStandIn
             writer.Write(collation);
             writer.Write((byte)0x00);
 
-            const string programName = "SqlServerStandIn";
             writer.Write((byte)0xAD);
-            writer.Write((ushort)(1 + 4 + 1 + programName.Length * 2 + 4));
+            writer.Write((ushort)(1 + 4 + 1 + ServerName.Length * 2 + 4));
             writer.Write(new byte[] { 0x01, 0x74, 0x00, 0x00, 0x04 });
-            WriteBVarChar(writer, programName);
+            WriteBVarChar(writer, ServerName);
             writer.Write(new byte[] { 0x10, 0x00, 0x07, 0xD0 });
             WriteDone(writer, 0x00, 0);
         }
@@ -350,15 +350,14 @@ namespace SqlServerStandIn
 
         static void WriteError(BinaryWriter writer, string message)
         {
-            const string serverName = "SqlServerStandIn";
             writer.Write((byte)0xAA);
-            writer.Write((ushort)(4 + 1 + 1 + 2 + message.Length * 2 + 1 + serverName.Length * 2 + 1 + 4));
+            writer.Write((ushort)(4 + 1 + 1 + 2 + message.Length * 2 + 1 + ServerName.Length * 2 + 1 + 4));
             writer.Write(50000);
             writer.Write((byte)1);
             writer.Write((byte)16);
             writer.Write((ushort)message.Length);
             writer.Write(Encoding.Unicode.GetBytes(message));
-            WriteBVarChar(writer, serverName);
+            WriteBVarChar(writer, ServerName);
             WriteBVarChar(writer, "");
             writer.Write(1);
             WriteDone(writer, 0x02, 0);
