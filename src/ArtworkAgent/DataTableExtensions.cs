@@ -72,6 +72,11 @@ namespace ArtworkAgent
                 throw new ArgumentNullException("source");
             }
 
+            if (!source.Any())
+            {
+                yield break;
+            }
+
             DataTable dataTable = source.CopyToDataTable();
 
             if (columnNames?.Length > 0)
