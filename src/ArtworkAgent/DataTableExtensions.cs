@@ -89,7 +89,7 @@ namespace ArtworkAgent
                     {
                         filterSource = filterSource.Where(r => r[item].ToString() == dr[item].ToString());
                     }
-                    yield return filterSource.Cast<T>().AsEnumerable();
+                    yield return filterSource.Cast<T>();
                 }
                 yield break;
             }
